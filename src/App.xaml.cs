@@ -16,6 +16,9 @@ public partial class App : Application {
     static Mutex? _instanceLock;
 
     protected override void OnStartup(StartupEventArgs e) {
+        // Runs before the single-instance check, so update leftovers are handled even when this
+        // launch then exits.
+        Updater.AfterUpdate(e.Args);
         base.OnStartup(e);
 
         // Windows launches us with a cue:// URL as an argument, so routing it is
@@ -30,14 +33,26 @@ public partial class App : Application {
             return;
         }
 
+        DispatcherUnhandledException += (_, ex) => {
+            Log.Write("crash: " + ex.Exception);
+            MessageBox.Show("Something went wrong: " + ex.Exception.Message, "Cue");
+            // Marking the exception handled keeps the app alive after the message.
+            ex.Handled = true;
+        };
+        Log.Write($"=== Cue {typeof(App).Assembly.GetName().Version} started on {Environment.OSVersion} ({System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture})");
+
         RegisterLinkHandler();
 
         var window = new MainWindow();
-        MainWindow = window;
+        MainWindow = Shell = window;
         window.Show();
 
         if (link != null) window.HandleLink(link);
         _ = ListenForLinks(window);
+
+        // Quiet checks while we run. No update is offered while a session is going —
+        // the offer waits for the next check.
+        Updater.Shared.StartAutomaticChecks(OfferUpdate, work => Current.Dispatcher.BeginInvoke(work));
     }
 
     /// cue:// is ours by registering it: Windows starts us with the URL as an

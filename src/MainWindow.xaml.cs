@@ -371,7 +371,10 @@ public partial class MainWindow : Window
         Render();
     }
 
-    private void StopListening()
+    /// Whether a listening session is running; App offers no update during one.
+    public bool Listening => listening;
+
+    public void StopListening()
     {
         if (!listening) return;
         countdown.Stop();

@@ -20,7 +20,7 @@ public sealed class QaItem : INotifyPropertyChanged {
     bool isError;
     public bool IsError {
         get => isError;
-        set { isError = value; Changed(nameof(Label)); Changed(nameof(Tint)); }
+        set { isError = value; Changed(nameof(IsError)); Changed(nameof(Label)); Changed(nameof(Tint)); }
     }
 
     public string Display => answer.Length > 0 ? answer : "…";

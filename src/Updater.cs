@@ -8,6 +8,10 @@ using System.Text.Json.Nodes;
 
 namespace Cue;
 
+/// <summary>A newer release from the feed: its version, notes in the user's language, and this
+/// platform's download with its SHA-256.</summary>
+public record UpdateInfo(Version Version, string Notes, string Url, string Sha256);
+
 /// <summary>Self-updater: keeps an install current without the user
 /// downloading anything. Reads the read-only <c>version.json</c> feed and
 /// only touches anything when asked to install.
