@@ -28,6 +28,9 @@ public sealed class Updater : INotifyPropertyChanged
     /// <summary>The read-only feed that says what's current.</summary>
     public const string Feed = "https://updates.example/version.json";
 
+    /// <summary>CUE_UPDATE_URL, when set, points the feed elsewhere, such as this machine.</summary>
+    private static string FeedUrl => Environment.GetEnvironmentVariable("CUE_UPDATE_URL") is { Length: > 0 } url ? url : Feed;
+
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(5) };
 
     /// <summary>The running version, taken from the assembly. A missing build
@@ -73,7 +76,7 @@ public sealed class Updater : INotifyPropertyChanged
         {
             if (!quiet) Status = "Checking for updates…";
             // Cache-bust: always a fresh look.
-            var json = JsonNode.Parse(await Http.GetStringAsync($"{Feed}?v={Current}"))!;
+            var json = JsonNode.Parse(await Http.GetStringAsync($"{FeedUrl}?v={Current}"))!;
             var latest = Version.Parse(json["version"]!.GetValue<string>());
             var files = json["files"]?[Platform];
             // Notes fall back from the user's language to "en", then to empty, so a missing
