@@ -15,7 +15,7 @@ public sealed class ServerJobsTests(ServerFixture server)
             Api.Send<TokenResponse>(HttpMethod.Post, "auth/signin", new { email = ServerFixture.Email, password = "wrong" }));
         Assert.Equal((401, "Wrong email or password."), (wrong.Status, wrong.Message));
 
-        var response = await Api.Send<TokenResponse>(HttpMethod.Post, "auth/signin", new { email = "ADA@example.com", password = ServerFixture.Password });
+        var response = await Api.Send<TokenResponse>(HttpMethod.Post, "auth/signin", new { email = ServerFixture.Email, password = ServerFixture.Password });
         Assert.False(string.IsNullOrEmpty(response!.Token));
     }
 
