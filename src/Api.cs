@@ -37,7 +37,7 @@ public sealed class Api
     /// Holds the token encrypted with Windows data protection under the current user's scope, so
     /// only the same user account can decrypt it.
     /// </summary>
-    private static readonly string TokenPath = Path.Combine(
+    private static string TokenPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Cue", "session");
 
     public string? Token { get; private set; }

@@ -19,11 +19,11 @@ public partial class App : Application
 
         Links.Arrive += single.Link;
         Links.Arrive += Route;
+        new MainWindow().Show();
         if (e.Args.FirstOrDefault(a => Uri.TryCreate(a, UriKind.Absolute, out var uri)
             && uri.Scheme == "cue" && uri.Host == "auth") is { } link)
             Links.Arrive(link);
 
-        new MainWindow().Show();
         _ = single.Listen();
     }
 
@@ -32,6 +32,6 @@ public partial class App : Application
     private static void Route(string link)
     {
         if (Current?.MainWindow is MainWindow window) window.HandleLink(link);
-        else new MainWindow().Show();
+        else { var opened = new MainWindow(); opened.Show(); opened.HandleLink(link); }
     }
 }

@@ -366,7 +366,15 @@ public partial class MainWindow : Window
         {
             status = Describe(error);
         }
-        catch { status = "Could not capture audio"; }
+        catch
+        {
+            // A capture that fails after Connect leaves the socket open and the session running,
+            // so both are let go here.
+            socket?.Close();
+            socket = null;
+            if (sessionId is { } id) _ = EndSession(id);
+            status = "Could not capture audio";
+        }
         busy = false;
         Render();
     }
@@ -505,7 +513,7 @@ public partial class MainWindow : Window
             await Dispatcher.InvokeAsync(() => { });
             if (item.Answer.Length == 0) { item.IsError = true; item.Answer = "No answer came back. Press Answer now to retry."; }
         }
-        catch (OperationCanceledException) { return; }
+        catch (OperationCanceledException) when (cancel.IsCancellationRequested) { return; }
         catch (Exception error)
         {
             await Dispatcher.InvokeAsync(() => { });

@@ -10,8 +10,10 @@ public sealed class SystemAudio {
     const int TargetRate = 16000;
 
     WasapiLoopbackCapture? _capture;
-    // Output frames advance by ratio; fractional position carried between callbacks.
+    // Output frames advance by ratio; fractional position carried between callbacks,
+    // where -1 is the previous callback's last frame.
     double _phase;
+    float _last;
 
     public event Action<byte[]>? Pcm;
     public event Action<float>? Level;
@@ -60,9 +62,10 @@ public sealed class SystemAudio {
         double energy = 0;
         int produced = 0;
         while (_phase < frames - 1) {
-            int i = (int)_phase;
+            int i = (int)Math.Floor(_phase);
             float frac = (float)(_phase - i);
-            float sample = Math.Clamp(mono[i] + (mono[i + 1] - mono[i]) * frac, -1, 1);
+            float from = i < 0 ? _last : mono[i];
+            float sample = Math.Clamp(from + (mono[i + 1] - from) * frac, -1, 1);
             short s = (short)(sample * 32767);
             output.Add((byte)(s & 0xFF));
             output.Add((byte)(s >> 8 & 0xFF));
@@ -70,8 +73,9 @@ public sealed class SystemAudio {
             produced++;
             _phase += ratio;
         }
-        _phase -= frames - 1;
-        if (_phase < 0) _phase = 0;
+        _phase -= frames;
+        if (_phase < -1) _phase = -1;
+        _last = mono[frames - 1];
 
         if (produced == 0) return;
         Level?.Invoke((float)Math.Min(1, Math.Sqrt(energy / produced) * 4));

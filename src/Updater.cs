@@ -144,6 +144,9 @@ public sealed class Updater : INotifyPropertyChanged
                 throw new InvalidOperationException("the download was damaged (checksum mismatch). Try again later.");
             }
 
+            // A fresh download carries no execute bit on Linux, so it takes the running file's mode
+            // and the relaunch can start it.
+            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(download, File.GetUnixFileMode(exe));
             var newPath = exe + ".new";
             // The overwrite flag clears a ".new" left by an interrupted earlier attempt.
             File.Move(download, newPath, true);
