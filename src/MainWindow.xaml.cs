@@ -159,16 +159,16 @@ public partial class MainWindow : Window
 
     private string ResumeLabel()
     {
-        var name = SelectedProfile;
-        if (name is null || !name.HasContext) return "Resume";
-        return name.ContextName.Length <= 16 ? name.ContextName : name.ContextName[..14] + "…";
+        var profile = SelectedProfile;
+        if (profile is null || !profile.HasContext) return "Resume";
+        return profile.ContextName.Length <= 16 ? profile.ContextName : profile.ContextName[..14] + "…";
     }
 
     // ── Sign in ──────────────────────────────────────────────────────────────
 
     private static string Describe(Exception error) => error switch
     {
-        ApiException api => api.Message,
+        ApiException apiError => apiError.Message,
         HttpRequestException or TaskCanceledException => "Can't reach Cue. Check your connection.",
         _ => "Something went wrong. Try again.",
     };
@@ -259,7 +259,7 @@ public partial class MainWindow : Window
             if (profiles.All(p => p.Id != selectedProfileId)) selectedProfileId = SelectedProfile?.Id;
             Render();
         }
-        catch (ApiException api) when (api.Status == 401) { SignOut(); }
+        catch (ApiException error) when (error.Status == 401) { SignOut(); }
         catch (Exception error) { SetStatus(Describe(error)); }
     }
 
